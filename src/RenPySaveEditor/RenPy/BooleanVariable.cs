@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace RenPySaveEditor.RenPy
+{
+    public class BooleanVariable : Variable
+    {
+        public bool Value { get; set; }
+
+        /// <summary>
+        /// Callers can only read Maximum; only this class can assign it.
+        /// </summary>
+        public string Maximum { get; private set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RenPy_Save_Editor
+{
+    public partial class App
+    {
+    }
+}
