@@ -4,6 +4,11 @@ namespace RenPySaveEditor.RenPy
 {
     public class BooleanVariable : Variable
     {
+        public BooleanVariable(int position, char opCode)
+            : base(position, opCode)
+        {
+        }
+
         public bool Value { get; set; }
 
         /// <summary>

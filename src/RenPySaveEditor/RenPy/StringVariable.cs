@@ -2,6 +2,11 @@ namespace RenPySaveEditor.RenPy
 {
     public class StringVariable : Variable
     {
+        public StringVariable(int position, char opCode)
+            : base(position, opCode)
+        {
+        }
+
         /// <summary>
         /// Same effect as assigning Value directly; nothing is checked or converted.
         /// </summary>
