@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using RenPySaveEditor.Codec;
+using RenPySaveEditor.RenPy;
+using Xunit;
+
+namespace RenPySaveEditor.Tests
+{
+    public class SaveDataCodecTests
+    {
+        /// <summary>
+        /// Builds a protocol-2 pickle of a dict, as a save's log holds it: names and text values
+        /// as strings of the given opcode, each followed by a q memo, integers as K, M or J, and
+        /// booleans as 0x88 or 0x89.
+        /// </summary>
+        private static byte[] Pickle(char stringOpCode, params object[] namesAndValues)
+        {
+            var bytes = new List<byte> { 0x80, 0x02, (byte)'}', (byte)'q', 0, (byte)'(' };
+            byte memo = 1;
+            foreach (var item in namesAndValues)
+            {
+                if (item is string text)
+                {
+                    var textBytes = Encoding.UTF8.GetBytes(text);
+                    bytes.Add((byte)stringOpCode);
+                    bytes.AddRange(stringOpCode == 'X' ? System.BitConverter.GetBytes(textBytes.Length) : new[] { (byte)textBytes.Length });
+                    bytes.AddRange(textBytes);
+                    bytes.Add((byte)'q');
+                    bytes.Add(memo++);
+                }
+                else if (item is bool flag)
+                {
+                    bytes.Add(flag ? (byte)0x88 : (byte)0x89);
+                }
+                else
+                {
+                    var number = (int)item;
+                    var numberBytes = System.BitConverter.GetBytes(number);
+                    var width = number < 256 ? 1 : number < 65536 ? 2 : 4;
+                    bytes.Add(width == 1 ? (byte)'K' : width == 2 ? (byte)'M' : (byte)'J');
+                    bytes.AddRange(numberBytes.Take(width));
+                }
+            }
+            bytes.Add((byte)'u');
+            bytes.Add((byte)'.');
+            return bytes.ToArray();
+        }
+
+        private static string Listed(IEnumerable<Variable> variables)
+        {
+            return string.Join(", ", variables.Select(v => v.Name + "=" + ((dynamic)v).Value));
+        }
+
+        private static readonly byte[] Log = Pickle('X',
+            "store.points", 7, "store.gold", 1000, "store.score", 100000,
+            "store.seen", true, "store.lost", false, "store.hero", "Sam");
+
+        [Fact]
+        public void ParseVariablesListsNamesAndValues()
+        {
+            var variables = SaveDataCodec.ParseVariables(Log);
+
+            Assert.Equal("points=7, gold=1000, score=100000, seen=True, lost=False, hero=Sam", Listed(variables));
+        }
+
+        [Fact]
+        public void ParseVariablesDropsNonAsciiNames()
+        {
+            var variables = SaveDataCodec.ParseVariables(Pickle('X', "store.café", 5, "store.points", 7));
+
+            Assert.Equal("points=7", Listed(variables));
+        }
+
+        [Fact]
+        public void SerializeSaveWritesEditsAndKeepsTheRest()
+        {
+            var variables = SaveDataCodec.ParseVariables(Log);
+            ((IntegerVariable)variables[0]).Value = 300;
+            ((BooleanVariable)variables[3]).Value = false;
+            ((StringVariable)variables[5]).Value = "Samantha";
+            var edits = new SortedDictionary<int, Variable>(new[] { variables[0], variables[3], variables[5] }
+                .ToDictionary(v => v.ValuePosition));
+
+            var saved = SaveDataCodec.SerializeSave(Log, edits);
+
+            Assert.Equal("points=300, gold=1000, score=100000, seen=False, lost=False, hero=Samantha",
+                Listed(SaveDataCodec.ParseVariables(saved)));
+        }
+
+        [Fact]
+        public void WriteVariablesWritesInPlace()
+        {
+            var bytes = (byte[])Log.Clone();
+            var variables = SaveDataCodec.ParseVariables(bytes);
+            ((IntegerVariable)variables[1]).Value = 2000;
+            ((BooleanVariable)variables[4]).Value = true;
+
+            var written = SaveDataCodec.WriteVariables(bytes, variables);
+
+            Assert.Equal(Log.Length, written.Length);
+            Assert.Equal("points=7, gold=2000, score=100000, seen=True, lost=True, hero=Sam",
+                Listed(SaveDataCodec.ParseVariables(written)));
+        }
+    }
+}
