@@ -62,6 +62,7 @@ namespace RenPySaveEditor.Tests
             var variables = SaveDataCodec.ParseVariables(Log);
 
             Assert.Equal("points=7, gold=1000, score=100000, seen=True, lost=False, hero=Sam", Listed(variables));
+            Assert.Equal("Integer Integer Integer Boolean Boolean String", string.Join(" ", variables.Select(v => v.Type)));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ namespace RenPySaveEditor.RenPy
         public BooleanVariable(int position, char opCode)
             : base(position, opCode)
         {
+            Type = "Boolean";
         }
 
         public bool Value { get; set; }

@@ -5,6 +5,7 @@ namespace RenPySaveEditor.RenPy
         public StringVariable(int position, char opCode)
             : base(position, opCode)
         {
+            Type = "String";
         }
 
         /// <summary>

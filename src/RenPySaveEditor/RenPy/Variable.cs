@@ -38,6 +38,7 @@ namespace RenPySaveEditor.RenPy
         public IntegerVariable(int position, char opCode)
             : base(position, opCode)
         {
+            Type = "Integer";
         }
 
         public int Value { get; set; }
