@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using RenPySaveEditor.Codec;
+using RenPySaveEditor.Filters;
 using RenPySaveEditor.RenPy;
 using Xunit;
 
@@ -102,6 +103,15 @@ namespace RenPySaveEditor.Tests
             Assert.Equal(Log.Length, written.Length);
             Assert.Equal("points=7, gold=2000, score=100000, seen=True, lost=True, hero=Sam",
                 Listed(SaveDataCodec.ParseVariables(written)));
+        }
+
+        [Fact]
+        public void ReservedNamesMatchParsedNames()
+        {
+            var variables = SaveDataCodec.ParseVariables(Pickle('X', "store._confirm_quit", true, "store.points", 7));
+
+            Assert.Equal(new[] { "_confirm_quit" },
+                variables.Where(v => ReservedNames.ReservedWords.Contains(v.Name)).Select(v => v.Name));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace RenPySaveEditor.Filters
         "_defaults_set > 2",
         "_console._defaults_set",
         "_console._defaults_set > 2",
-        "_confim_quit",
+        "_confirm_quit",
         "_window",
             "_window_auto",
             "_window_subtitle",
