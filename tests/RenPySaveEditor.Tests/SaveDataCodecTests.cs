@@ -67,6 +67,19 @@ namespace RenPySaveEditor.Tests
         }
 
         [Fact]
+        public void ParseVariablesReadsNoDataByteAsAnOpcode()
+        {
+            // 88 is 'X', the last byte of "OK" is 'K', and 75 after a name ending in 'r' is 'K'.
+            var log = Pickle('X', "store.level", 88, "store.after", 5, "store.money", 40000,
+                "store.gold", 65535, "store.answer", "OK", "store.last", 1);
+            var python2Log = Pickle('U', "store.chapter", 75, "store.mood", "happy");
+
+            Assert.Equal("level=88, after=5, money=40000, gold=65535, answer=OK, last=1",
+                Listed(SaveDataCodec.ParseVariables(log)));
+            Assert.Equal("chapter=75, mood=happy", Listed(SaveDataCodec.ParseVariables(python2Log)));
+        }
+
+        [Fact]
         public void ParseVariablesDropsNonAsciiNames()
         {
             var variables = SaveDataCodec.ParseVariables(Pickle('X', "store.café", 5, "store.points", 7));

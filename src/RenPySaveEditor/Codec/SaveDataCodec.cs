@@ -93,7 +93,7 @@ namespace RenPySaveEditor.Codec
                                         {
                                             newVariable.SetValue(stringValue);
                                             list.Add(newVariable);
-                                            i = (i + stringLength + _valueSize[(char)bytes[i]]);
+                                            i = (i + stringLength + _valueSize[(char)bytes[i]] + 1);
                                         }
                                     }
                                     else
@@ -132,9 +132,8 @@ namespace RenPySaveEditor.Codec
                             }
                             Array.Copy(bytes, currentVariable.Position + _valueSize[(char)bytes[i]] + 1, nameBytes, 0, currentVariable.NameSize);
                             currentVariable.Name = Encoding.UTF8.GetString(nameBytes).Trim();
-                            // i lands on the last name byte, which the next pass handles like any
-                            // other byte.
-                            i = (i + currentVariable.NameSize + _valueSize[(char)bytes[i]]);
+                            // i steps past the opcode, the length field and the name.
+                            i = (i + currentVariable.NameSize + _valueSize[(char)bytes[i]] + 1);
                             // Empty names, "0" and names with non-ASCII characters are dropped,
                             // and the bytes read so far stay consumed.
                             if (currentVariable.Name == string.Empty
@@ -164,7 +163,7 @@ namespace RenPySaveEditor.Codec
                             newVariable.ValueSize = 1;
                             list.Add(newVariable);
                         }
-                        i = i + 1;
+                        i = i + 2;
                         break;
 
                     case 0x4d: // M
@@ -177,15 +176,15 @@ namespace RenPySaveEditor.Codec
                             
                             var valueBytes = new byte[2];
                             Array.Copy(bytes, i + 1, valueBytes, 0, 2);
-                            // The value is read as signed 16-bit in host order, so bytes 10 27
-                            // give 10000 and bytes FF FF give -1.
-                            newVariable.Value = (BitConverter.ToInt16(valueBytes, 0));
+                            // The value is unsigned 16-bit in host order, so bytes 10 27 give
+                            // 10000 and bytes FF FF give 65535.
+                            newVariable.Value = (BitConverter.ToUInt16(valueBytes, 0));
                             newVariable.ValuePosition = i + 1;
                             newVariable.ValueSize = 2;
                             list.Add(newVariable);
                         }
                         currentVariable = null;
-                        i = i + 2;
+                        i = i + 3;
                         break;
 
                     case 0x4a: // J
@@ -205,7 +204,7 @@ namespace RenPySaveEditor.Codec
                             list.Add(newVariable);
                         }
                         currentVariable = null;
-                        i = i + 4;
+                        i = i + 5;
                         break;
 
                     case 0x89: // boolean false, enum
