@@ -93,13 +93,13 @@ namespace RenPySaveEditor.Tests
             var variables = SaveDataCodec.ParseVariables(Log);
             ((IntegerVariable)variables[0]).Value = 300;
             ((BooleanVariable)variables[3]).Value = false;
-            ((StringVariable)variables[5]).Value = "Samantha";
+            ((StringVariable)variables[5]).Value = "Chloé";
             var edits = new SortedDictionary<int, Variable>(new[] { variables[0], variables[3], variables[5] }
                 .ToDictionary(v => v.ValuePosition));
 
             var saved = SaveDataCodec.SerializeSave(Log, edits);
 
-            Assert.Equal("points=300, gold=1000, score=100000, seen=False, lost=False, hero=Samantha",
+            Assert.Equal("points=300, gold=1000, score=100000, seen=False, lost=False, hero=Chloé",
                 Listed(SaveDataCodec.ParseVariables(saved)));
         }
 

@@ -394,20 +394,12 @@ namespace RenPySaveEditor.Codec
                         {
                             var value = currentVariableItem as StringVariable;
                             mStream.WriteByte(fileBytes[i]);
-                            byte stringSize = (byte)value.Value.Length; // I belive Size takes UNICODE characters into account and takes 2 characters, so use the string instead.
-
-                            // Only the first length byte is replaced, and the three after it are
-                            // copied from the original.
-                            mStream.WriteByte(stringSize);
-
-                            mStream.WriteByte(fileBytes[i + 2]);
-                            mStream.WriteByte(fileBytes[i + 3]);
-                            mStream.WriteByte(fileBytes[i + 4]);
-
                             byte[] bytes = Encoding.UTF8.GetBytes(value.Value);
-                            // Exactly stringSize bytes are written, which covers the whole text
-                            // when every character encodes to one UTF-8 byte.
-                            mStream.Write(bytes, 0, stringSize);
+
+                            // The four length bytes count the UTF-8 bytes, not the characters,
+                            // and the whole encoded text follows them.
+                            mStream.Write(GetBytesForInt32(bytes.Length), 0, 4);
+                            mStream.Write(bytes, 0, bytes.Length);
 
                             // Skips the opcode, four length bytes and the old text, ending on its
                             // last byte: an old length of 5 moves i on by 9.
