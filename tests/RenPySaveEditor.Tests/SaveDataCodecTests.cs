@@ -101,6 +101,14 @@ namespace RenPySaveEditor.Tests
 
             Assert.Equal("points=300, gold=1000, score=100000, seen=False, lost=False, hero=Chloé",
                 Listed(SaveDataCodec.ParseVariables(saved)));
+
+            // A Python 2 text value has a one-byte length field after U.
+            var python2Log = Pickle('U', "store.mood", "happy", "store.day", 3);
+            var mood = (StringVariable)SaveDataCodec.ParseVariables(python2Log)[0];
+            mood.Value = "sad";
+            var python2Saved = SaveDataCodec.SerializeSave(python2Log,
+                new SortedDictionary<int, Variable> { { mood.ValuePosition, mood } });
+            Assert.Equal("mood=sad, day=3", Listed(SaveDataCodec.ParseVariables(python2Saved)));
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace RenPySaveEditor.Codec
                                         // "score > 2".
                                         newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++ > 0 ? " > " + currentVariable.ValueSize : "");
                                         newVariable.NameSize = currentVariable.NameSize;
-                                        newVariable.ValueOpCode = 'X';
+                                        newVariable.ValueOpCode = (char)bytes[i];
                                         newVariable.ValuePosition = i + 1;
                                         newVariable.ValueSize = stringLength;
                                         var nameBytes = new byte[stringLength];
@@ -396,14 +396,15 @@ namespace RenPySaveEditor.Codec
                             mStream.WriteByte(fileBytes[i]);
                             byte[] bytes = Encoding.UTF8.GetBytes(value.Value);
 
-                            // The four length bytes count the UTF-8 bytes, not the characters,
-                            // and the whole encoded text follows them.
-                            mStream.Write(GetBytesForInt32(bytes.Length), 0, 4);
+                            // The length field, four bytes after X and one after U, counts the
+                            // UTF-8 bytes, not the characters, and the whole encoded text follows.
+                            var lengthWidth = _valueSize[value.ValueOpCode];
+                            mStream.Write(GetBytesForInt32(bytes.Length), 0, lengthWidth);
                             mStream.Write(bytes, 0, bytes.Length);
 
-                            // Skips the opcode, four length bytes and the old text, ending on its
-                            // last byte: an old length of 5 moves i on by 9.
-                            i += 4 + value.ValueSize;
+                            // Skips the opcode, the length field and the old text, ending on its
+                            // last byte: an old X length of 5 moves i on by 9.
+                            i += lengthWidth + value.ValueSize;
                             variableCount += 1;
                             continue;
                         }
