@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -25,7 +26,7 @@ namespace RenPySaveEditor.Tests
                 {
                     var textBytes = Encoding.UTF8.GetBytes(text);
                     bytes.Add((byte)stringOpCode);
-                    bytes.AddRange(stringOpCode == 'X' ? System.BitConverter.GetBytes(textBytes.Length) : new[] { (byte)textBytes.Length });
+                    bytes.AddRange(stringOpCode == 'X' ? BitConverter.GetBytes(textBytes.Length) : new[] { (byte)textBytes.Length });
                     bytes.AddRange(textBytes);
                     bytes.Add((byte)'q');
                     bytes.Add(memo++);
@@ -37,7 +38,7 @@ namespace RenPySaveEditor.Tests
                 else
                 {
                     var number = (int)item;
-                    var numberBytes = System.BitConverter.GetBytes(number);
+                    var numberBytes = BitConverter.GetBytes(number);
                     var width = number < 256 ? 1 : number < 65536 ? 2 : 4;
                     bytes.Add(width == 1 ? (byte)'K' : width == 2 ? (byte)'M' : (byte)'J');
                     bytes.AddRange(numberBytes.Take(width));
