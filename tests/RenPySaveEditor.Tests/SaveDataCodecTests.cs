@@ -71,11 +71,13 @@ namespace RenPySaveEditor.Tests
         public void ParseVariablesReadsNoDataByteAsAnOpcode()
         {
             // 88 is 'X', the last byte of "OK" is 'K', and 75 after a name ending in 'r' is 'K'.
+            // A 300-byte text has 44 in its low length byte.
+            var note = new string('n', 300);
             var log = Pickle('X', "store.level", 88, "store.after", 5, "store.money", 40000,
-                "store.gold", 65535, "store.answer", "OK", "store.last", 1);
+                "store.gold", 65535, "store.answer", "OK", "store.note", note, "store.last", 1);
             var python2Log = Pickle('U', "store.chapter", 75, "store.mood", "happy");
 
-            Assert.Equal("level=88, after=5, money=40000, gold=65535, answer=OK, last=1",
+            Assert.Equal("level=88, after=5, money=40000, gold=65535, answer=OK, note=" + note + ", last=1",
                 Listed(SaveDataCodec.ParseVariables(log)));
             Assert.Equal("chapter=75, mood=happy", Listed(SaveDataCodec.ParseVariables(python2Log)));
         }

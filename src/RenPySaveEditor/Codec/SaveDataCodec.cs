@@ -51,7 +51,11 @@ namespace RenPySaveEditor.Codec
                     case 0x56: // V
                     case 0x58: // X
                        
-                                var stringLength = bytes[i + 1];
+                                // X has a four-byte length, U and V a one-byte length. A length
+                                // past the end is cut to the data size, which the checks reject.
+                                var stringLength = _valueSize[(char)bytes[i]] == 4 && i + 5 <= bytes.Length
+                                    ? (int)Math.Min(BitConverter.ToUInt32(bytes, i + 1), (uint)bytes.Length)
+                                    : bytes[i + 1];
                                 // On the waiting variable, ValueSize counts the values already
                                 // attached, so a string becomes a value only when it is the first
                                 // one.
@@ -114,7 +118,8 @@ namespace RenPySaveEditor.Codec
                         if (currentVariable == null)
                         {
                             currentVariable = new Variable(i, (char)bytes[i]);
-                            currentVariable.NameSize = bytes[i + 1];
+                            // i is still where stringLength was read.
+                            currentVariable.NameSize = stringLength;
 
                             if(currentVariable.NameSize + i + _valueSize[(char)bytes[i]] > bytes.Length)
                             {
@@ -425,7 +430,7 @@ namespace RenPySaveEditor.Codec
 
         /// <summary>
         /// Width in bytes of the length field after each string opcode. The text begins at the
-        /// opcode offset + 1 + this width. Lengths are read from the first of these bytes only.
+        /// opcode offset + 1 + this width.
         /// </summary>
         private static Dictionary<char, int> _valueSize = new Dictionary<char, int>
         {
