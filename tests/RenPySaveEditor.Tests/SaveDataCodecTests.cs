@@ -112,6 +112,12 @@ namespace RenPySaveEditor.Tests
             var python2Saved = SaveDataCodec.SerializeSave(python2Log,
                 new SortedDictionary<int, Variable> { { mood.ValuePosition, mood } });
             Assert.Equal("mood=sad, day=3", Listed(SaveDataCodec.ParseVariables(python2Saved)));
+
+            // 200 characters of two UTF-8 bytes each don't fit U's one-byte length.
+            mood.Value = new string('é', 200);
+            python2Saved = SaveDataCodec.SerializeSave(python2Log,
+                new SortedDictionary<int, Variable> { { mood.ValuePosition, mood } });
+            Assert.Equal("mood=" + mood.Value + ", day=3", Listed(SaveDataCodec.ParseVariables(python2Saved)));
         }
 
         [Fact]

@@ -398,18 +398,21 @@ namespace RenPySaveEditor.Codec
                         else if (currentVariableItem is StringVariable)
                         {
                             var value = currentVariableItem as StringVariable;
-                            mStream.WriteByte(fileBytes[i]);
                             byte[] bytes = Encoding.UTF8.GetBytes(value.Value);
+                            // A text of over 255 bytes can't have U's one-byte length, so it is
+                            // written as X.
+                            var opCode = bytes.Length > 255 ? 'X' : value.ValueOpCode;
+                            mStream.WriteByte((byte)opCode);
 
                             // The length field, four bytes after X and one after U, counts the
                             // UTF-8 bytes, not the characters, and the whole encoded text follows.
-                            var lengthWidth = _valueSize[value.ValueOpCode];
+                            var lengthWidth = _valueSize[opCode];
                             mStream.Write(GetBytesForInt32(bytes.Length), 0, lengthWidth);
                             mStream.Write(bytes, 0, bytes.Length);
 
                             // Skips the opcode, the length field and the old text, ending on its
                             // last byte: an old X length of 5 moves i on by 9.
-                            i += lengthWidth + value.ValueSize;
+                            i += _valueSize[value.ValueOpCode] + value.ValueSize;
                             variableCount += 1;
                             continue;
                         }
