@@ -247,9 +247,11 @@ namespace RenPySaveEditor.Codec
                         break;
 
                     case 0x71: // q, List
-                    case 0x72: // r, List    
                             // Skips the opcode and the one byte after it.
                             i = i + 2;
+                        break;
+                    case 0x72: // r, a memo put with a four-byte argument
+                            i = i + 5;
                         break;
                     case 0x74 :
                         // don't know what t is, we are not ready for lists  data yet and its easy to skip over, a d u x p P are all represented by the data changing
