@@ -230,13 +230,16 @@ namespace RenPySaveEditor
 
         private void WriteSaveFile()
         {
-            _rpyLogFile = SaveDataCodec.SerializeSave(_rpyLogFile, _variablesToFix);
+            // The pending edits hold positions in _rpyLogFile, so it is replaced only once the save
+            // succeeds, and a retry after a failed save starts from the same log.
+            var savedLog = SaveDataCodec.SerializeSave(_rpyLogFile, _variablesToFix);
 
             // Replace the existing entry in the zip archive, then save
             _zippedSaveFile.RemoveSelectedEntries("log");
-            _zippedSaveFile.AddEntry("log", _rpyLogFile);
+            _zippedSaveFile.AddEntry("log", savedLog);
             // Saves to the same file it was read from.
             _zippedSaveFile.Save();
+            _rpyLogFile = savedLog;
         }
 
         private void dgVariables_PreparingCellForEdit(object sender, DataGridPreparingCellForEditEventArgs e)
