@@ -52,25 +52,37 @@ namespace RenPySaveEditor
                 // Prepare to update UI:
                 ProgressBusy.Visibility = Visibility.Visible;
 
-                await Task.Run(() =>
+                try
                 {
-                    // Extract and read the next variables from the game log file:
-                    _zippedSaveFile = ZipFile.Read(path);
-                    var entry = _zippedSaveFile.SelectEntries("log").ElementAt(0);
-
-                    using (var memoryStream = new MemoryStream())
+                    await Task.Run(() =>
                     {
-                        entry.Extract(memoryStream);
-                        // The raw log bytes are kept because writing rebuilds the log from these
-                        // bytes plus the pending edits.
-                        _rpyLogFile = memoryStream.ToArray();
-                    }
+                        // Extract and read the next variables from the game log file:
+                        _zippedSaveFile = ZipFile.Read(path);
+                        var entry = _zippedSaveFile.SelectEntries("log").ElementAt(0);
 
-                    _variables = SaveDataCodec.ParseVariables(_rpyLogFile);
-                    // Positions from a previously loaded file do not apply to this log, so pending
-                    // edits are dropped here.
-                    _variablesToFix.Clear();
-                });
+                        using (var memoryStream = new MemoryStream())
+                        {
+                            entry.Extract(memoryStream);
+                            // The raw log bytes are kept because writing rebuilds the log from these
+                            // bytes plus the pending edits.
+                            _rpyLogFile = memoryStream.ToArray();
+                        }
+
+                        _variables = SaveDataCodec.ParseVariables(_rpyLogFile);
+                        // Positions from a previously loaded file do not apply to this log, so pending
+                        // edits are dropped here.
+                        _variablesToFix.Clear();
+                    });
+                }
+                catch (Exception ex)
+                {
+                    // The grid was emptied above, and the log and archive may now belong to
+                    // different files, so writing stays off until a load succeeds.
+                    ProgressBusy.Visibility = Visibility.Collapsed;
+                    buttonWriteSaveFile.IsEnabled = false;
+                    MessageBox.Show("Unable to read save file (" + ex.Message + ").", "Whoops");
+                    return;
+                }
 
                 // The view is taken only after the await, because ParseVariables replaced the
                 // collection the old view was built on.
