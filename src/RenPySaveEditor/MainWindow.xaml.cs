@@ -56,6 +56,8 @@ namespace RenPySaveEditor
                 {
                     await Task.Run(() =>
                     {
+                        // The previous archive keeps its file open until it is disposed.
+                        _zippedSaveFile?.Dispose();
                         // Extract and read the next variables from the game log file:
                         _zippedSaveFile = ZipFile.Read(path);
                         var entry = _zippedSaveFile.SelectEntries("log").ElementAt(0);
