@@ -233,6 +233,7 @@ namespace RenPySaveEditor
             }
             catch (Exception ex)
             {
+                ProgressBusy.Visibility = Visibility.Collapsed;
                 MessageBox.Show("Unable to write modified save file (" + ex.Message + ").", "Whoops");
             }
         }
