@@ -103,7 +103,7 @@ namespace RenPySaveEditor
 
         private bool FilterVariable(object obj)
         {
-            var c = (Variable) obj;
+            var variable = (Variable) obj;
 
             bool excludeRenpyVariables = false;
             bool excludeXRenpyVariables = false;
@@ -111,7 +111,7 @@ namespace RenPySaveEditor
             if (CheckFilterRenpyVariables.IsChecked != null)
                 if (CheckFilterRenpyVariables.IsChecked.Value)
                 {
-                    if (ReservedNames.ReservedWords.Contains(c.Name))
+                    if (ReservedNames.ReservedWords.Contains(variable.Name))
                     {
                         excludeRenpyVariables = true;
                     }
@@ -121,7 +121,7 @@ namespace RenPySaveEditor
                 if (CheckFilterXRenpyVariables.IsChecked.Value)
                 {
                     // Names containing a space or variables with opcode 'X' count as internal.
-                    if (c.Name.Contains(" ") || c.OpCode == 'X')
+                    if (variable.Name.Contains(" ") || variable.OpCode == 'X')
                     {
                         excludeXRenpyVariables = true;
                     }
@@ -285,11 +285,11 @@ namespace RenPySaveEditor
                 }
 
                 // Limit string values to 255 characters
-                if (variable is StringVariable varf)
+                if (variable is StringVariable stringVariable)
                 {
                     // The dictionary holds this same object, so the truncated value is what gets
                     // written, e.g. 300 characters become the first 255.
-                    varf.Value = varf.Value.Length > 255 ? varf.Value.Substring(0, 255) : varf.Value;
+                    stringVariable.Value = stringVariable.Value.Length > 255 ? stringVariable.Value.Substring(0, 255) : stringVariable.Value;
                 }
             }
             catch

@@ -73,7 +73,7 @@ namespace RenPySaveEditor.Codec
                                         newVariable.ValueOpCode = (char)bytes[i];
                                         newVariable.ValuePosition = i + 1;
                                         newVariable.ValueSize = stringLength;
-                                        var nameBytes = new byte[stringLength];
+                                        var valueBytes = new byte[stringLength];
                                         // The text starts after the opcode and its length field.
                                         // Strings that would reach the last byte are rejected, and
                                         // the scan resumes one byte on.
@@ -84,8 +84,8 @@ namespace RenPySaveEditor.Codec
                                             currentVariable = null;
                                             break;
                                         }
-                                        Array.Copy(bytes, newVariable.ValuePosition + _valueSize[(char)bytes[i]], nameBytes, 0, stringLength);
-                                        var stringValue = Encoding.UTF8.GetString(nameBytes).Trim();
+                                        Array.Copy(bytes, newVariable.ValuePosition + _valueSize[(char)bytes[i]], valueBytes, 0, stringLength);
+                                        var stringValue = Encoding.UTF8.GetString(valueBytes).Trim();
                                         if (stringValue.Contains("store")
                                             || stringValue.ContainsUnicodeCharacter())
                                         {
@@ -291,37 +291,37 @@ namespace RenPySaveEditor.Codec
                         break;
                         case 2:
                             // The cast to Int16 stores 40000 as the bytes of -25536.
-                            byte[] bytes = BitConverter.GetBytes((Int16)intValue.Value);
+                            byte[] int16Bytes = BitConverter.GetBytes((Int16)intValue.Value);
                             // The data keeps integers low byte first, and reversing on big-endian
                             // hosts keeps that order.
                             if (BitConverter.IsLittleEndian == false)
                             {   
                                 // Array needs reversal...
-                                Array.Reverse(bytes);
+                                Array.Reverse(int16Bytes);
                             }
-                            fileBytes[intValue.ValuePosition] = bytes[0];
-                            fileBytes[intValue.ValuePosition + 1] = bytes[1];
+                            fileBytes[intValue.ValuePosition] = int16Bytes[0];
+                            fileBytes[intValue.ValuePosition + 1] = int16Bytes[1];
                         break;
                         case 4:
-                            byte[] bytes2 = BitConverter.GetBytes(intValue.Value);
+                            byte[] int32Bytes = BitConverter.GetBytes(intValue.Value);
                             if (BitConverter.IsLittleEndian == false)
                             {
                                 // Array needs reversal...
-                                Array.Reverse(bytes2);
+                                Array.Reverse(int32Bytes);
                             }
-                            fileBytes[intValue.ValuePosition] = bytes2[0];
-                            fileBytes[intValue.ValuePosition + 1] = bytes2[1];
-                            fileBytes[intValue.ValuePosition + 2] = bytes2[2];
-                            fileBytes[intValue.ValuePosition + 3] = bytes2[3];
+                            fileBytes[intValue.ValuePosition] = int32Bytes[0];
+                            fileBytes[intValue.ValuePosition + 1] = int32Bytes[1];
+                            fileBytes[intValue.ValuePosition + 2] = int32Bytes[2];
+                            fileBytes[intValue.ValuePosition + 3] = int32Bytes[3];
                         break;
                     }
                 }
 
                 else if (value is BooleanVariable)
                 {
-                    var intValue = value as BooleanVariable;
+                    var boolValue = value as BooleanVariable;
                     // Flips the opcode byte itself between 0x88 for true and 0x89 for false.
-                    fileBytes[intValue.ValuePosition] = intValue.Value==true?(byte)0x88:(byte)0x89;
+                    fileBytes[boolValue.ValuePosition] = boolValue.Value==true?(byte)0x88:(byte)0x89;
                 }
                 
             }
