@@ -53,7 +53,7 @@ namespace RenPySaveEditor.Codec
                        
                                 // X has a four-byte length, U and V a one-byte length. A length
                                 // past the end is cut to the data size, which the checks reject.
-                                var stringLength = _valueSize[(char)bytes[i]] == 4 && i + 5 <= bytes.Length
+                                var stringLength = _lengthFieldWidth[(char)bytes[i]] == 4 && i + 5 <= bytes.Length
                                     ? (int)Math.Min(BitConverter.ToUInt32(bytes, i + 1), (uint)bytes.Length)
                                     : bytes[i + 1];
                                 // On the waiting variable, ValueSize counts the values already
@@ -62,7 +62,7 @@ namespace RenPySaveEditor.Codec
                                 if (currentVariable != null && currentVariable.ValueSize == 0)
                                 {
                                     // Check if we are inside bounderies.
-                                    if (i + _valueSize[(char)bytes[i]] + stringLength <= bytes.Length)
+                                    if (i + _lengthFieldWidth[(char)bytes[i]] + stringLength <= bytes.Length)
                                     {
                                         var newVariable = new StringVariable(currentVariable.Position, currentVariable.OpCode);
                                         // The first value keeps the plain name and later ones get
@@ -77,14 +77,14 @@ namespace RenPySaveEditor.Codec
                                         // The text starts after the opcode and its length field.
                                         // Strings that would reach the last byte are rejected, and
                                         // the scan resumes one byte on.
-                                        if (newVariable.ValuePosition + _valueSize[(char)bytes[i]] >= bytes.Length
-                                            || newVariable.ValuePosition + _valueSize[(char)bytes[i]] + stringLength >= bytes.Length)
+                                        if (newVariable.ValuePosition + _lengthFieldWidth[(char)bytes[i]] >= bytes.Length
+                                            || newVariable.ValuePosition + _lengthFieldWidth[(char)bytes[i]] + stringLength >= bytes.Length)
                                         {
                                             i = i + 1;
                                             currentVariable = null;
                                             break;
                                         }
-                                        Array.Copy(bytes, newVariable.ValuePosition + _valueSize[(char)bytes[i]], valueBytes, 0, stringLength);
+                                        Array.Copy(bytes, newVariable.ValuePosition + _lengthFieldWidth[(char)bytes[i]], valueBytes, 0, stringLength);
                                         var stringValue = Encoding.UTF8.GetString(valueBytes).Trim();
                                         if (stringValue.Contains("store")
                                             || stringValue.ContainsUnicodeCharacter())
@@ -97,14 +97,14 @@ namespace RenPySaveEditor.Codec
                                         {
                                             newVariable.SetValue(stringValue);
                                             list.Add(newVariable);
-                                            i = (i + stringLength + _valueSize[(char)bytes[i]] + 1);
+                                            i = (i + stringLength + _lengthFieldWidth[(char)bytes[i]] + 1);
                                         }
                                     }
                                     else
                                     {
                                         // Here only the length field is skipped, and the waiting
                                         // variable is kept.
-                                        i = i + _valueSize[(char)bytes[i]];
+                                        i = i + _lengthFieldWidth[(char)bytes[i]];
                                     }
                                 } else
                                 {
@@ -121,24 +121,24 @@ namespace RenPySaveEditor.Codec
                             // i is still where stringLength was read.
                             currentVariable.NameSize = stringLength;
 
-                            if(currentVariable.NameSize + i + _valueSize[(char)bytes[i]] > bytes.Length)
+                            if(currentVariable.NameSize + i + _lengthFieldWidth[(char)bytes[i]] > bytes.Length)
                             {
                                 currentVariable = null;
                                 i = i + 1;
                                 break;
                             }
                             var nameBytes = new byte[currentVariable.NameSize];
-                            if (currentVariable.Position + _valueSize[(char)bytes[i]] + 1 >= bytes.Length
-                                || currentVariable.Position + _valueSize[(char)bytes[i]] + 1 + currentVariable.NameSize >= bytes.Length)
+                            if (currentVariable.Position + _lengthFieldWidth[(char)bytes[i]] + 1 >= bytes.Length
+                                || currentVariable.Position + _lengthFieldWidth[(char)bytes[i]] + 1 + currentVariable.NameSize >= bytes.Length)
                             {
                                 i = i + 1;
                                 currentVariable = null;
                                 break;
                             }
-                            Array.Copy(bytes, currentVariable.Position + _valueSize[(char)bytes[i]] + 1, nameBytes, 0, currentVariable.NameSize);
+                            Array.Copy(bytes, currentVariable.Position + _lengthFieldWidth[(char)bytes[i]] + 1, nameBytes, 0, currentVariable.NameSize);
                             currentVariable.Name = Encoding.UTF8.GetString(nameBytes).Trim();
                             // i steps past the opcode, the length field and the name.
-                            i = (i + currentVariable.NameSize + _valueSize[(char)bytes[i]] + 1);
+                            i = (i + currentVariable.NameSize + _lengthFieldWidth[(char)bytes[i]] + 1);
                             // Empty names, "0" and names with non-ASCII characters are dropped,
                             // and the bytes read so far stay consumed.
                             if (currentVariable.Name == string.Empty
@@ -408,13 +408,13 @@ namespace RenPySaveEditor.Codec
 
                             // The length field, four bytes after X and one after U, counts the
                             // UTF-8 bytes, not the characters, and the whole encoded text follows.
-                            var lengthWidth = _valueSize[opCode];
+                            var lengthWidth = _lengthFieldWidth[opCode];
                             mStream.Write(GetBytesForInt32(bytes.Length), 0, lengthWidth);
                             mStream.Write(bytes, 0, bytes.Length);
 
                             // Skips the opcode, the length field and the old text, ending on its
                             // last byte: an old X length of 5 moves i on by 9.
-                            i += _valueSize[value.ValueOpCode] + value.ValueSize;
+                            i += _lengthFieldWidth[value.ValueOpCode] + value.ValueSize;
                             variableCount += 1;
                             continue;
                         }
@@ -437,7 +437,7 @@ namespace RenPySaveEditor.Codec
         /// Width in bytes of the length field after each string opcode. The text begins at the
         /// opcode offset + 1 + this width.
         /// </summary>
-        private static Dictionary<char, int> _valueSize = new Dictionary<char, int>
+        private static Dictionary<char, int> _lengthFieldWidth = new Dictionary<char, int>
         {
             { 'U', 1 },
             { 'V', 1 },
