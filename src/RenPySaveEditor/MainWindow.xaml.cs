@@ -175,7 +175,7 @@ namespace RenPySaveEditor
             // String variables:
             if (obj is StringVariable strVar)
             {
-                return string.Compare(strVar.Value.ToString(), txtFilter.Text, StringComparison.OrdinalIgnoreCase) == 0;
+                return string.Compare(strVar.Value, txtFilter.Text, StringComparison.OrdinalIgnoreCase) == 0;
             }
 
             return false;
@@ -240,7 +240,7 @@ namespace RenPySaveEditor
 
         private DependencyObject GetRowContainer(object item)
         {
-            return (DependencyObject) dgVariables.ItemContainerGenerator.ContainerFromItem(item);
+            return dgVariables.ItemContainerGenerator.ContainerFromItem(item);
         }
 
         private void WriteSaveFile()

@@ -97,7 +97,7 @@ namespace RenPySaveEditor.Codec
                                         {
                                             newVariable.SetValue(stringValue);
                                             list.Add(newVariable);
-                                            i = (i + stringLength + _lengthFieldWidth[(char)bytes[i]] + 1);
+                                            i = i + stringLength + _lengthFieldWidth[(char)bytes[i]] + 1;
                                         }
                                     }
                                     else
@@ -138,7 +138,7 @@ namespace RenPySaveEditor.Codec
                             Array.Copy(bytes, currentVariable.Position + _lengthFieldWidth[(char)bytes[i]] + 1, nameBytes, 0, currentVariable.NameSize);
                             currentVariable.Name = Encoding.UTF8.GetString(nameBytes).Trim();
                             // i steps past the opcode, the length field and the name.
-                            i = (i + currentVariable.NameSize + _lengthFieldWidth[(char)bytes[i]] + 1);
+                            i = i + currentVariable.NameSize + _lengthFieldWidth[(char)bytes[i]] + 1;
                             // Empty names, "0" and names with non-ASCII characters are dropped,
                             // and the bytes read so far stay consumed.
                             if (currentVariable.Name == string.Empty
@@ -162,7 +162,7 @@ namespace RenPySaveEditor.Codec
                             var newVariable = new IntegerVariable(currentVariable.Position, currentVariable.OpCode);
                             newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++>0?" > " + currentVariable.ValueSize: "");
                             newVariable.NameSize = currentVariable.NameSize;
-                            newVariable.ValueOpCode = ((char)bytes[i]);
+                            newVariable.ValueOpCode = (char)bytes[i];
                             newVariable.Value = bytes[i + 1];
                             newVariable.ValuePosition = i + 1;
                             newVariable.ValueSize = 1;
@@ -177,7 +177,7 @@ namespace RenPySaveEditor.Codec
                             var newVariable = new IntegerVariable(currentVariable.Position, currentVariable.OpCode);
                             newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++ > 0 ? " > " + currentVariable.ValueSize : "");
                             newVariable.NameSize = currentVariable.NameSize;
-                            newVariable.ValueOpCode = ((char)bytes[i]);
+                            newVariable.ValueOpCode = (char)bytes[i];
                             
                             var valueBytes = new byte[2];
                             Array.Copy(bytes, i + 1, valueBytes, 0, 2);
@@ -198,7 +198,7 @@ namespace RenPySaveEditor.Codec
                             var newVariable = new IntegerVariable(currentVariable.Position, currentVariable.OpCode);
                             newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++ > 0 ? " > " + currentVariable.ValueSize : "");
                             newVariable.NameSize = currentVariable.NameSize;
-                            newVariable.ValueOpCode = ((char)bytes[i]);
+                            newVariable.ValueOpCode = (char)bytes[i];
 
                             var valueBytes = new byte[4];
                             Array.Copy(bytes, i + 1, valueBytes, 0, 4);
@@ -218,7 +218,7 @@ namespace RenPySaveEditor.Codec
                             var newVariable = new BooleanVariable(currentVariable.Position, currentVariable.OpCode);
                             newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++ > 0 ? " > " + currentVariable.ValueSize : "");
                             newVariable.NameSize = currentVariable.NameSize;
-                            newVariable.ValueOpCode = ((char)bytes[i]);
+                            newVariable.ValueOpCode = (char)bytes[i];
                             newVariable.Value = false;
                             // A boolean is the opcode itself, so its value position is the
                             // opcode's offset.
@@ -236,7 +236,7 @@ namespace RenPySaveEditor.Codec
                             var newVariable = new BooleanVariable(currentVariable.Position, currentVariable.OpCode);
                             newVariable.Name = currentVariable.Name + (currentVariable.ValueSize++ > 0 ? " > " + currentVariable.ValueSize : "");
                             newVariable.NameSize = currentVariable.NameSize;
-                            newVariable.ValueOpCode = ((char)bytes[i]);
+                            newVariable.ValueOpCode = (char)bytes[i];
                             newVariable.Value = true;
                             newVariable.ValuePosition = i;
                             newVariable.ValueSize = 1;

@@ -8,7 +8,7 @@ namespace RenPySaveEditor.RenPy
         public Variable(int position, char opCode)
         {
             Position = position;
-            OpCode = (opCode);
+            OpCode = opCode;
         }
 
         /// <summary>
