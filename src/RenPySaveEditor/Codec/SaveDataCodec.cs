@@ -179,11 +179,9 @@ namespace RenPySaveEditor.Codec
                             newVariable.NameSize = currentVariable.NameSize;
                             newVariable.ValueOpCode = (char)bytes[i];
                             
-                            var valueBytes = new byte[2];
-                            Array.Copy(bytes, i + 1, valueBytes, 0, 2);
                             // The value is unsigned 16-bit in host order, so bytes 10 27 give
                             // 10000 and bytes FF FF give 65535.
-                            newVariable.Value = (BitConverter.ToUInt16(valueBytes, 0));
+                            newVariable.Value = BitConverter.ToUInt16(bytes, i + 1);
                             newVariable.ValuePosition = i + 1;
                             newVariable.ValueSize = 2;
                             list.Add(newVariable);
@@ -200,9 +198,7 @@ namespace RenPySaveEditor.Codec
                             newVariable.NameSize = currentVariable.NameSize;
                             newVariable.ValueOpCode = (char)bytes[i];
 
-                            var valueBytes = new byte[4];
-                            Array.Copy(bytes, i + 1, valueBytes, 0, 4);
-                            newVariable.Value = (BitConverter.ToInt32(valueBytes, 0));
+                            newVariable.Value = BitConverter.ToInt32(bytes, i + 1);
                             newVariable.ValuePosition = i + 1;
                             newVariable.ValueSize = 4;
 
@@ -321,7 +317,7 @@ namespace RenPySaveEditor.Codec
                 {
                     var boolValue = value as BooleanVariable;
                     // Flips the opcode byte itself between 0x88 for true and 0x89 for false.
-                    fileBytes[boolValue.ValuePosition] = boolValue.Value==true?(byte)0x88:(byte)0x89;
+                    fileBytes[boolValue.ValuePosition] = boolValue.Value?(byte)0x88:(byte)0x89;
                 }
                 
             }
@@ -392,7 +388,7 @@ namespace RenPySaveEditor.Codec
                             // fileBytes[i] is the byte before the boolean opcode. It is copied,
                             // and then the new opcode takes the old one's place.
                             mStream.WriteByte(fileBytes[i]);
-                            mStream.WriteByte(value.Value == true ? (byte)0x88 : (byte)0x89);
+                            mStream.WriteByte(value.Value ? (byte)0x88 : (byte)0x89);
                             i += 1;
                             variableCount += 1;
                             continue;
