@@ -6,7 +6,6 @@ namespace RenPySaveEditor.Codec
     using System.IO;
     using System.Linq;
     using System.Text;
-    using RenPySaveEditor;
     using RenPySaveEditor.RenPy;
 
     class SaveDataCodec

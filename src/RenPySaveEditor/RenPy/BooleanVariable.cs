@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace RenPySaveEditor.RenPy
 {
     public class BooleanVariable : Variable
