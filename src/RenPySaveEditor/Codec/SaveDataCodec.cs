@@ -266,7 +266,7 @@ namespace RenPySaveEditor.Codec
         /// </summary>
         /// <param name="fileBytes"></param>
         /// <param name="variableList"></param>
-        /// <returns>The modified x-bytes</returns>
+        /// <returns>The modified log bytes</returns>
         internal static byte[] WriteVariables(byte[] fileBytes, ObservableCollection<Variable> variableList)
         {
             // Overwrites values in place and returns the same array, so its length never changes
@@ -324,11 +324,11 @@ namespace RenPySaveEditor.Codec
         }
 
         /// <summary>
-        /// Creates a new x bytes from the original file, but only contains the variables we know about.
+        /// Creates new log bytes from the original file, but only contains the variables we know about.
         /// </summary>
         /// <param name="fileBytes">The original bytes</param>
         /// <param name="variableList">The original variables</param>
-        /// <returns>The new x data</returns>
+        /// <returns>The new log data</returns>
         internal static byte[] SerializeSave(byte[] fileBytes, SortedDictionary<int, Variable> variableList)
         {
             byte[] savedBytes;
