@@ -403,8 +403,7 @@ namespace RenPySaveEditor.Codec
 
                             // The length field, four bytes after X and one after U, counts the
                             // UTF-8 bytes, not the characters, and the whole encoded text follows.
-                            var lengthWidth = _lengthFieldWidth[opCode];
-                            mStream.Write(GetBytesForInt32(bytes.Length), 0, lengthWidth);
+                            mStream.Write(GetBytesForInt32(bytes.Length), 0, _lengthFieldWidth[opCode]);
                             mStream.Write(bytes, 0, bytes.Length);
 
                             // Skips the opcode, the length field and the old text, ending on its
